@@ -389,7 +389,7 @@ public sealed class ProjectTaskDialog : Window
         // queue two emails. For a new task the original assignee is null, so any assignee counts
         // as a change and gives Allocated. Clearing the assignee queues nothing.
         if (_parameters != null && Task.TaskType == ProjectTaskType.Standard && Task.AssignedTo != null && Task.AssignedTo.Id != _originalAssigneeId)
-            TaskAllocationEmailService.QueueNotification(_parameters, Task, _editingTask == null ? TaskEmailNotificationKind.Allocated : TaskEmailNotificationKind.Reallocated);
+            TaskAllocationEmailService.QueueNotification(_parameters, Task, _editingTask == null ? TaskEmailNotificationKind.Allocated : TaskEmailNotificationKind.Reassigned);
         // A completion change only sends mail when the task has an assignee. For a new task the
         // original state is false, so creating a task already completed queues Completed.
         if (_parameters != null && Task.TaskType == ProjectTaskType.Standard && Task.AssignedTo != null && Task.IsCompleted != _originalCompletionState)

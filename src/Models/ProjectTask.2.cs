@@ -36,5 +36,6 @@ public enum ProjectTaskAuditAction
     ReopenedEmailSent,
     ReassignedEmailSent,
     DeletionEmailSent,
-    ProjectParametersChanged
+    ProjectParametersChanged,
+    Closed
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using ProjectManager.Models;
 
 namespace ProjectManager.Services;

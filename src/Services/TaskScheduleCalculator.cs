@@ -693,7 +693,7 @@ public static class TaskScheduleCalculator
 
         return task.DurationUnit switch
         {
-            ProjectDurationUnit.Days => Math.Max(1, (int)Math.Ceiling(task.Duration)),
+            DurationUnit.Days => Math.Max(1, (int)Math.Ceiling(task.Duration)),
             _ => 1
         };
     }
@@ -707,7 +707,7 @@ public static class TaskScheduleCalculator
 
         // Example: start 01 Mar with 10 days ends 10 Mar. A non-day unit gives the start date
         // itself.
-        var durationDays = project.DurationUnit == ProjectDurationUnit.Days
+        var durationDays = project.DurationUnit == DurationUnit.Days
             ? Math.Max(1, (int)Math.Ceiling(project.Duration))
             : 1;
         return project.StartDate.Value.AddDays(durationDays - 1);

@@ -1817,7 +1817,7 @@ public sealed class MainViewModel : ObservableObject
             TaskAllocationEmailService.QueueNotification(
                 Parameters,
                 task,
-                isCompleted ? TaskEmailNotificationKind.Closed : TaskEmailNotificationKind.Reopened);
+                isCompleted ? TaskEmailNotificationKind.Completed : TaskEmailNotificationKind.Reopened);
         }
 
         MarkProjectDirty(project);
@@ -1860,7 +1860,7 @@ public sealed class MainViewModel : ObservableObject
                 TaskAllocationEmailService.QueueNotification(
                     Parameters,
                     selectedTask,
-                    isCompleted ? TaskEmailNotificationKind.Closed : TaskEmailNotificationKind.Reopened);
+                    isCompleted ? TaskEmailNotificationKind.Completed : TaskEmailNotificationKind.Reopened);
             }
 
             updatedProjects.Add(project);

@@ -76,12 +76,12 @@ public sealed class ProjectTaskTreeNode : ObservableObject
         ? "Note"
         : Task.IsCompleted ? "Completed" : "Open";
 
-    public string CompletedDate => Task.TaskType == ProjectTaskType.Task
+    public string CompletedDate => Task.TaskType == ProjectTaskType.Standard
         && Task.CompletedDate is { } completedDate
         ? completedDate.ToString("dd MMM yyyy", CultureInfo.CurrentCulture)
         : string.Empty;
 
-    public string StartDate => Task.TaskType == ProjectTaskType.Task
+    public string StartDate => Task.TaskType == ProjectTaskType.Standard
         && Task.StartDate is { } startDate
         ? startDate.ToString("dd MMM yyyy", CultureInfo.CurrentCulture)
         : string.Empty;
@@ -90,31 +90,31 @@ public sealed class ProjectTaskTreeNode : ObservableObject
     /// A duration of zero or less shows blank, and so does its unit. Otherwise "0.##" trims it: 2
     /// gives "2", 1.5 gives "1.5", 1.256 gives "1.26".
     /// </summary>
-    public string Duration => Task.TaskType == ProjectTaskType.Task
+    public string Duration => Task.TaskType == ProjectTaskType.Standard
         && Task.Duration > 0
         ? Task.Duration.ToString("0.##", CultureInfo.CurrentCulture)
         : string.Empty;
 
-    public string DurationType => Task.TaskType == ProjectTaskType.Task
+    public string DurationType => Task.TaskType == ProjectTaskType.Standard
         && Task.Duration > 0
         ? FormatDurationUnit(Task.DurationUnit)
         : string.Empty;
 
-    public string Priority => Task.TaskType == ProjectTaskType.Task ? _priorityLabel : string.Empty;
+    public string Priority => Task.TaskType == ProjectTaskType.Standard ? _priorityLabel : string.Empty;
 
-    public string PriorityColor => Task.TaskType == ProjectTaskType.Task ? _priorityColor : string.Empty;
+    public string PriorityColor => Task.TaskType == ProjectTaskType.Standard ? _priorityColor : string.Empty;
 
     public bool HasPriorityColor => !string.IsNullOrWhiteSpace(PriorityColor);
 
-    public bool IsCompletedStandardTask => Task.TaskType == ProjectTaskType.Task && Task.IsCompleted;
+    public bool IsCompletedStandardTask => Task.TaskType == ProjectTaskType.Standard && Task.IsCompleted;
 
     public string CompletedColor => IsCompletedStandardTask ? _completedColor : string.Empty;
 
     public bool HasCompletedColor => !string.IsNullOrWhiteSpace(CompletedColor);
 
-    public string Moscow => Task.TaskType == ProjectTaskType.Task ? FormatMoscow(Task.Moscow) : string.Empty;
+    public string Moscow => Task.TaskType == ProjectTaskType.Standard ? FormatMoscow(Task.Moscow) : string.Empty;
 
-    public string FinishDate => Task.TaskType == ProjectTaskType.Task && Task.FinishDate is { } finishDate
+    public string FinishDate => Task.TaskType == ProjectTaskType.Standard && Task.FinishDate is { } finishDate
         ? finishDate.ToString("dd MMM yyyy", CultureInfo.CurrentCulture)
         : string.Empty;
 
@@ -123,7 +123,7 @@ public sealed class ProjectTaskTreeNode : ObservableObject
     /// after the finish date: finish 10 Mar with anticipated end 12 Mar is flagged, equal dates are
     /// not.
     /// </summary>
-    public bool IsFinishDateOverSchedule => Task.TaskType == ProjectTaskType.Task
+    public bool IsFinishDateOverSchedule => Task.TaskType == ProjectTaskType.Standard
         && !Task.IsCompleted
         && Task.FinishDate.HasValue
         && Task.AnticipatedEndDate.HasValue
@@ -133,12 +133,12 @@ public sealed class ProjectTaskTreeNode : ObservableObject
 
     public bool HasOverScheduleColor => !string.IsNullOrWhiteSpace(OverScheduleColor);
 
-    public string AnticipatedStartDate => Task.TaskType == ProjectTaskType.Task
+    public string AnticipatedStartDate => Task.TaskType == ProjectTaskType.Standard
         && Task.AnticipatedStartDate is { } startDate
         ? startDate.ToString("dd MMM yyyy", CultureInfo.CurrentCulture)
         : string.Empty;
 
-    public string AnticipatedEndDate => Task.TaskType == ProjectTaskType.Task
+    public string AnticipatedEndDate => Task.TaskType == ProjectTaskType.Standard
         && Task.AnticipatedEndDate is { } endDate
         ? endDate.ToString("dd MMM yyyy", CultureInfo.CurrentCulture)
         : string.Empty;
@@ -146,20 +146,20 @@ public sealed class ProjectTaskTreeNode : ObservableObject
     /// <summary>
     /// Uses FullName, falling back to Name, then blank.
     /// </summary>
-    public string AssignedTo => Task.TaskType == ProjectTaskType.Task ? Task.AssignedTo?.FullName ?? Task.AssignedTo?.Name ?? string.Empty : string.Empty;
+    public string AssignedTo => Task.TaskType == ProjectTaskType.Standard ? Task.AssignedTo?.FullName ?? Task.AssignedTo?.Name ?? string.Empty : string.Empty;
 
     /// <summary>
     /// A category set on the task wins. Otherwise the category comes from the budget item.
     /// </summary>
-    public string BudgetCategory => Task.TaskType == ProjectTaskType.Task
+    public string BudgetCategory => Task.TaskType == ProjectTaskType.Standard
         ? Task.BudgetCategory?.Name ?? Task.BudgetItem?.Category?.Name ?? string.Empty
         : string.Empty;
 
-    public string BudgetItem => Task.TaskType == ProjectTaskType.Task
+    public string BudgetItem => Task.TaskType == ProjectTaskType.Standard
         ? Task.BudgetItem?.Description ?? string.Empty
         : string.Empty;
 
-    public string Predecessors => Task.TaskType == ProjectTaskType.Task
+    public string Predecessors => Task.TaskType == ProjectTaskType.Standard
         ? string.Join(", ", Task.Predecessors.Select(predecessor => predecessor.Name).Where(name => !string.IsNullOrWhiteSpace(name)))
         : string.Empty;
 
@@ -170,7 +170,7 @@ public sealed class ProjectTaskTreeNode : ObservableObject
 
     public bool HasDirectNotes => DirectNoteCount > 0;
 
-    public bool ShowNotesToggle => Task.TaskType == ProjectTaskType.Task && HasDirectNotes;
+    public bool ShowNotesToggle => Task.TaskType == ProjectTaskType.Standard && HasDirectNotes;
 
     /// <summary>
     /// Pads to at least two digits: 3 gives "Notes:03", 120 gives "Notes:120".

@@ -8,7 +8,6 @@ using System.Windows.Data;
 using ProjectManager.Dialogs;
 using ProjectManager.Models;
 using ProjectManager.Services;
-using ProjectManager.Utilities;
 using ProjectManager.ViewModels;
 
 namespace ProjectManager.Views

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using ProjectManager.Dialogs;
-using ProjectManager.Borders;
 using ProjectManager.Services;
 using ProjectManager.ViewModels;
 
@@ -257,7 +256,7 @@ public partial class ToDoView : UserControl, INotifyPropertyChanged
         // checkbox is ticked. Null finish or start dates sort before any date.
         var rows = viewModel.Projects
             .SelectMany(project => project.Tasks
-                .Where(task => task.TaskType == ProjectManager.Models.ProjectTaskType.Task &&
+                .Where(task => task.TaskType == ProjectManager.Models.ProjectTaskType.Standard &&
                                !task.IsCompleted &&
                                ((task.AssignedTo?.Id == contactId) || (IncludeUnallocatedTasks && task.AssignedTo is null)))
                 .Select(task => BuildRow(viewModel, project, task)))

@@ -89,7 +89,7 @@ internal sealed class ProjectTaskDialogViewModel
         var predecessors = selectedPredecessors.ToList();
 
         // Only ordinary tasks are checked, because notes keep no predecessors.
-        if (taskType == ProjectTaskType.Task
+        if (taskType == ProjectTaskType.Standard
             && predecessors.Any(predecessor => TaskScheduleCalculator.WouldCreateCircularPredecessor(_editingTask, parentTask, predecessor)))
         {
             validationMessage = "One or more selected predecessors would create a circular task reference. Remove the circular predecessor before saving.";
