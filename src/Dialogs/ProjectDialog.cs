@@ -11,6 +11,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using Microsoft.Win32;
 using ProjectManager.Models;
+using static ProjectManager.Infrastructure.VisualTreeSearch;
 
 namespace ProjectManager.Dialogs;
 

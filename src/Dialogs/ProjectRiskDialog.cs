@@ -43,7 +43,7 @@ public sealed class ProjectRiskDialog : Window
         {
             IsEditable = true,
             IsTextSearchEnabled = true,
-            DisplayMemberPath = nameof(ProjectRiskCategory.Name)
+            DisplayMemberPath = nameof(RiskCategory.Name)
         };
         DialogLayout.ApplyStyle(category);
         category.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ProjectRiskDialogViewModel.CategoryOptions)));
@@ -60,11 +60,11 @@ public sealed class ProjectRiskDialog : Window
         var probability = DialogLayout.BoundComboBox(
             nameof(ProjectRiskDialogViewModel.RatingOptions),
             nameof(ProjectRiskDialogViewModel.SelectedProbability),
-            nameof(RiskRatingOption.Label));
+            nameof(RatingOption.Label));
         var impact = DialogLayout.BoundComboBox(
             nameof(ProjectRiskDialogViewModel.RatingOptions),
             nameof(ProjectRiskDialogViewModel.SelectedImpact),
-            nameof(RiskRatingOption.Label));
+            nameof(RatingOption.Label));
         var action = DialogLayout.BoundComboBox(
             nameof(ProjectRiskDialogViewModel.ActionOptions),
             nameof(ProjectRiskDialogViewModel.SelectedAction),

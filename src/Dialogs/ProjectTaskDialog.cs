@@ -97,7 +97,7 @@ public sealed class ProjectTaskDialog : Window
         DataContext = _viewModel;
         // Parent-assignee defaulting applies only to new tasks, and only when the defaults request
         // it.
-        _assignParentAssigneeOnParentSelection = task == null && defaults?.AssignParentAssigneeOnParentSelection == true;
+        _assignParentAssigneeOnParentSelection = task == null && defaults?.AssignSubtasksToParentAssignee == true;
         _projects = projects.ToList();
         _currentUserContact = currentUserContact;
         // Keeps only positive values with a name, ordered by value, copied with the colour

@@ -25,4 +25,4 @@ public sealed record ProjectTaskDialogDefaults(
         DurationUnit? DurationUnit = null,
         Contact? AssignedTo = null,
         bool? IsCompleted = null,
-        bool AssignParentAssigneeOnParentSelection = false);
+        bool AssignSubtasksToParentAssignee = false);

@@ -127,6 +127,20 @@ public static partial class TextBoxWatermark
 
 		private readonly TextBlock _text;
 
+		public WatermarkAdorner(TextBox textBox, string text) : base(textBox)
+		{
+			_textBox = textBox;
+			_text = new TextBlock
+			{
+				Text = text,
+				Foreground = Brushes.Gray,
+				VerticalAlignment = VerticalAlignment.Center
+			};
+			// Clicks pass through to the text box underneath.
+			IsHitTestVisible = false;
+			AddVisualChild(_text);
+		}
+
 		/// <summary>
 		/// A single child, so GetVisualChild ignores the index.
 		/// </summary>

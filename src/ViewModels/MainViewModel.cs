@@ -1624,7 +1624,7 @@ public sealed class MainViewModel : ObservableObject
 
         // Recalculates dates for this project only, so redrawing the tree does not change other
         // projects.
-        TaskScheduleCalculator.ApplyProjectCalculatedEndDate(SelectedProject, updateReferencedProjects: false);
+        TaskScheduleCalculator.ApplyProjectCalculatedEndDate(SelectedProject);
 
         var treeRoots = new ObservableCollection<ProjectTaskTreeNode>();
         // Only parents that are in this project's task list count. A task whose parent is
@@ -2534,7 +2534,7 @@ public sealed class MainViewModel : ObservableObject
                 [],
                 GetTaskPriorityLabel(task.Priority),
                 GetTaskPriorityColor(task.Priority),
-                matchesFilter: true,
+                showAllChildren: true,
                 Parameters.CompletedTaskColor,
                 Parameters.ProgrammeOverScheduleColor);
             if (ShouldIncludeTaskNode(taskNode))

@@ -25,7 +25,7 @@ public sealed class ProjectTreeNode : ObservableObject
         string? subtitle,
         object? source,
         Project? project,
-        BudgetCategory? category,
+        BudgetCategory? budgetCategory,
         BudgetItem? budgetItem,
         PurchaseOrder? purchaseOrder,
         IEnumerable<ProjectTreeNode> children)
@@ -35,7 +35,7 @@ public sealed class ProjectTreeNode : ObservableObject
         Subtitle = subtitle;
         Source = source;
         Project = project;
-        Category = category;
+        Category = budgetCategory;
         BudgetItem = budgetItem;
         PurchaseOrder = purchaseOrder;
         Children = new ObservableCollection<ProjectTreeNode>(children);

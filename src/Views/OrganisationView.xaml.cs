@@ -276,10 +276,9 @@ namespace ProjectManager.Views
             purchaseOrder: null,
             project: ViewModel.SelectedProject,
             category: ViewModel.SelectedCategory ?? ViewModel.SelectedBudgetItem?.Category,
-            budget: ViewModel.SelectedBudgetItem,
+            budgetItem: ViewModel.SelectedBudgetItem,
             organisation: ViewModel.SelectedOrganisation,
-            person: null,
-            action: "Save")
+            confirmButtonText: "Save")
         {
             Owner = GetOwnerWindow()
         };

@@ -565,7 +565,7 @@ public partial class ParametersView : UserControl
       ? 1
       : ViewModel.TaskPriorityDefinitions.Max(definition => definition.Value) + 1;
 
-    var dialog = new TaskPriorityDefinitionDialog(existingValue: nextValue)
+    var dialog = new TaskPriorityDefinitionDialog(value: nextValue)
     {
       Owner = Window.GetWindow(this)
     };

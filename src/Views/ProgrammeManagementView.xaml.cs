@@ -12,6 +12,7 @@ using ProjectManager.Dialogs;
 using ProjectManager.Models;
 using ProjectManager.Services;
 using ProjectManager.ViewModels;
+using static ProjectManager.Infrastructure.VisualTreeSearch;
 
 namespace ProjectManager.Views;
 
@@ -583,9 +584,9 @@ public partial class ProgrammeManagementView : UserControl, System.ComponentMode
     private static DateOnly? GetProjectDurationEndDate(Project project)
     {
         if (project.StartDate is null || project.Duration <= 0) return null;
-        var durationDays = (TaskDurationUnit)project.DurationUnit == TaskDurationUnit.Days
-            ? 1
-            : Math.Max(1, (int)Math.Ceiling(project.Duration));
+        var durationDays = project.DurationUnit == DurationUnit.Days
+            ? Math.Max(1, (int)Math.Ceiling(project.Duration))
+            : 1;
         // The end is inclusive: a span of 3 days from 1 Mar ends 3 Mar. Null means there is no
         // planned end.
         return project.StartDate.Value.AddDays(durationDays - 1);

@@ -419,16 +419,14 @@ public partial class ProjectView : UserControl
         return new ProjectTaskDialogDefaults(
             ViewModel.SelectedTask?.Project ?? ViewModel.SelectedProject,
             ParentTask: ViewModel.SelectedTask,
-            Type: ProjectTaskType.Standard,
+            TaskType: ProjectTaskType.Standard,
             BudgetCategory: category,
             BudgetItem: budgetItem,
-            ProgressPercent: 0,
-            Priority: MoscowPriority.Should,
+            Moscow: MoscowPriority.Should,
             StartDate: DateOnly.FromDateTime(DateTime.Today),
-            LeadTime: ViewModel.GetDefaultTaskLeadTime(),
-            LeadTimeUnit: ViewModel.GetDefaultTaskLeadTimeUnit(),
+            Duration: ViewModel.GetDefaultTaskLeadTime(),
+            DurationUnit: ViewModel.GetDefaultTaskLeadTimeUnit(),
             AssignedTo: ViewModel.GetDefaultTaskAssignee(ViewModel.SelectedTask),
-            ManualDates: false,
             AssignSubtasksToParentAssignee: ViewModel.Parameters.AssignSubtasksToParentAssignee);
     }
 
@@ -1060,9 +1058,9 @@ public partial class ProjectView : UserControl
         var defaultOrg = ViewModel.DefaultProjectTeamOrganisation;
         var dialog = new ProjectDialog(programmes: ViewModel.Programmes,
                                        organisations: ViewModel.Organisations,
-                                       teamRoleTitles: ViewModel.GetProjectTeamRoleTitleNames(),
-                                       defaultTeamOrganisation: defaultOrg,
-                                       projectRoot: GetDefaultProjectRoot())
+                                       roleTitles: ViewModel.GetProjectTeamRoleTitleNames(),
+                                       defaultOrganisation: defaultOrg,
+                                       defaultFolder: GetDefaultProjectRoot())
         {
             Owner = GetOwnerWindow()
         };
@@ -1205,7 +1203,7 @@ public partial class ProjectView : UserControl
             ViewModel.MarkProjectDirty(project);
             ViewModel.RefreshPurchaseOrders();
             ViewModel.RefreshInvoices();
-            ViewModel.RefreshProjectTree(preferProjectSelection: true, project);
+            ViewModel.RefreshProjectTree(refreshProjectSelectionOptions: true, project);
             // The project is saved right after editing. If the save fails, PersistData is skipped.
             if (!SaveProject(project, false, false))
             {

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using static ProjectManager.Infrastructure.VisualTreeSearch;
 
 namespace ProjectManager.Views;
 

@@ -11,6 +11,7 @@ using ProjectManager.Dialogs;
 using ProjectManager.Models;
 using ProjectManager.Services;
 using ProjectManager.ViewModels;
+using static ProjectManager.Infrastructure.VisualTreeSearch;
 
 namespace ProjectManager.Views
 {
@@ -329,7 +330,7 @@ namespace ProjectManager.Views
             ViewModel.MarkProjectDirty(task.Project);
             // The refresh rebuilds the tree nodes, so the moved task's node has to be looked up
             // again before it can be selected.
-            ViewModel.RefreshProjectTree(resetSelection: false);
+            ViewModel.RefreshProjectTree();
             ViewModel.RefreshTaskTree();
             var moved = ViewModel.FindTaskNodeByTask(task);
             if (moved != null)
@@ -466,7 +467,7 @@ namespace ProjectManager.Views
             ViewModel.MarkProjectDirty(dialog.Task.Project);
             // No save prompt is shown because the new task belongs to the project being selected.
             SelectProject(dialog.Task.Project, promptToSaveCurrent: false);
-            ViewModel.RefreshProjectTree(resetSelection: false);
+            ViewModel.RefreshProjectTree();
             ViewModel.RefreshTaskTree(dialog.Task);
             var taskNode = ViewModel.FindTaskNodeByTask(dialog.Task);
             if (taskNode != null)
@@ -491,9 +492,9 @@ namespace ProjectManager.Views
                 return;
             }
 
-            TaskScheduleCalculator.ApplyProjectCalculatedEndDate(selectedProject, recalculateTaskDates: true);
+            TaskScheduleCalculator.ApplyProjectCalculatedEndDate(selectedProject, logCircularReferences: false, updateTaskAnticipatedDates: true);
             ViewModel.MarkProjectDirty(selectedProject);
-            ViewModel.RefreshProjectTree(resetSelection: false);
+            ViewModel.RefreshProjectTree();
             ViewModel.RefreshTaskTree();
             RebuildChart();
         }
@@ -590,7 +591,7 @@ namespace ProjectManager.Views
             ViewModel.MarkProjectDirty(previousProject);
             ViewModel.MarkProjectDirty(task.Project);
             SelectProject(task.Project, promptToSaveCurrent: false);
-            ViewModel.RefreshProjectTree(resetSelection: false);
+            ViewModel.RefreshProjectTree();
             ViewModel.RefreshTaskTree();
             var movedTaskNode = ViewModel.FindTaskNodeByTask(task);
             if (movedTaskNode != null)
@@ -654,7 +655,7 @@ namespace ProjectManager.Views
             }
 
             ViewModel.SelectedTaskNode = null;
-            ViewModel.RefreshProjectTree(resetSelection: false);
+            ViewModel.RefreshProjectTree();
             ViewModel.RefreshTaskTree();
             PersistData();
         }
@@ -1177,7 +1178,7 @@ namespace ProjectManager.Views
                 ParentTask: parentTask,
                 Predecessors: null,
                 TaskType: taskType,
-                TaskName: null,
+                Name: null,
                 Description: null,
                 NoteContent: null,
                 BudgetCategory: sourceBudgetCategory,
@@ -1187,8 +1188,8 @@ namespace ProjectManager.Views
                 Moscow: MoscowPriority.Should,
                 StartDate: DateOnly.FromDateTime(DateTime.Today),
                 FinishDate: null,
-                LeadTime: ViewModel.GetDefaultTaskLeadTime(),
-                LeadTimeUnit: ViewModel.GetDefaultTaskLeadTimeUnit(),
+                Duration: ViewModel.GetDefaultTaskLeadTime(),
+                DurationUnit: ViewModel.GetDefaultTaskLeadTimeUnit(),
                 AssignedTo: ViewModel.GetDefaultTaskAssignee(parentTask),
                 IsCompleted: false,
                 AssignSubtasksToParentAssignee: ViewModel.Parameters.AssignSubtasksToParentAssignee);
@@ -1206,7 +1207,7 @@ namespace ProjectManager.Views
                 ParentTask: sourceTask.ParentTask,
                 Predecessors: sourceTask.Predecessors.ToList(),
                 TaskType: sourceTask.TaskType,
-                TaskName: $"Copy of {sourceTask.Name}",
+                Name: $"Copy of {sourceTask.Name}",
                 Description: sourceTask.Description,
                 NoteContent: sourceTask.NoteContent,
                 BudgetCategory: sourceTask.BudgetCategory,
@@ -1216,8 +1217,8 @@ namespace ProjectManager.Views
                 Moscow: sourceTask.Moscow,
                 StartDate: sourceTask.StartDate,
                 FinishDate: sourceTask.FinishDate,
-                LeadTime: sourceTask.Duration,
-                LeadTimeUnit: sourceTask.DurationUnit,
+                Duration: sourceTask.Duration,
+                DurationUnit: sourceTask.DurationUnit,
                 AssignedTo: sourceTask.AssignedTo,
                 IsCompleted: sourceTask.IsCompleted,
                 AssignSubtasksToParentAssignee: false);

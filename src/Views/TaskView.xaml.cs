@@ -7,6 +7,7 @@ using ProjectManager.Models;
 using ProjectManager.Services;
 using ProjectManager.ViewModels;
 using Microsoft.Win32;
+using static ProjectManager.Infrastructure.VisualTreeSearch;
 
 namespace ProjectManager.Views;
 

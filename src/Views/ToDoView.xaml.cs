@@ -8,6 +8,7 @@ using System.Windows.Input;
 using ProjectManager.Dialogs;
 using ProjectManager.Services;
 using ProjectManager.ViewModels;
+using static ProjectManager.Infrastructure.VisualTreeSearch;
 
 namespace ProjectManager.Views;
 
