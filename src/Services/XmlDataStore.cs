@@ -637,15 +637,22 @@ public static class XmlDataStore
     private static string GetOrganisationFileName(Organisation organisation) => $"{organisation.Id:N}.xml";
 
     /// <summary>
-    /// The same folder name as MainViewModel.GetSafeDirectoryName gives.
+    /// Invalid file-name characters become '_'. A blank result becomes "item", and the Id in N
+    /// format (32 hex digits) is appended so projects with the same name get different folders.
+    /// Example: a name containing ':' gets '_' in its place, followed by "_" and the Id.
     /// </summary>
-    private static string GetSafeDirectoryName(Project project)
+    internal static string GetSafeDirectoryName(Project project)
     {
         var invalidChars = Path.GetInvalidFileNameChars();
         var safeName = new string((project.Name ?? string.Empty)
             .Select(ch => invalidChars.Contains(ch) ? '_' : ch)
             .ToArray()).Trim();
-        return $"{(string.IsNullOrWhiteSpace(safeName) ? "item" : safeName)}_{project.Id:N}";
+        if (string.IsNullOrWhiteSpace(safeName))
+        {
+            safeName = "item";
+        }
+
+        return $"{safeName}_{project.Id:N}";
     }
 
     /// <summary>

@@ -1176,7 +1176,7 @@ public sealed class MainViewModel : ObservableObject
         {
             // With no stored folder, the default is SavePath/Projects/<safe name>_<id>.
             // GetExpectedProjectFolderPath builds the same path and must stay in step with this.
-            var folder = project.StorageFolderPath ?? Path.Combine(Parameters.SavePath, "Projects", GetSafeDirectoryName(project));
+            var folder = project.StorageFolderPath ?? Path.Combine(Parameters.SavePath, "Projects", XmlDataStore.GetSafeDirectoryName(project));
             SaveProjectCore(folder, project, updateStoragePath: true);
             // The dirty mark is cleared only after the write returns. A failed save leaves the
             // project dirty, and finally still resets the saving flag.
@@ -1319,7 +1319,7 @@ public sealed class MainViewModel : ObservableObject
     public string GetExpectedProjectFolderPath(Project project)
     {
         ArgumentNullException.ThrowIfNull(project);
-        return project.StorageFolderPath ?? Path.Combine(Parameters.SavePath, "Projects", GetSafeDirectoryName(project));
+        return project.StorageFolderPath ?? Path.Combine(Parameters.SavePath, "Projects", XmlDataStore.GetSafeDirectoryName(project));
     }
 
     public bool AreProjectFilesAvailable(Project project)
@@ -1464,25 +1464,6 @@ public sealed class MainViewModel : ObservableObject
         {
             dispatcher.Invoke(DispatcherPriority.Render, () => { });
         }
-    }
-
-    /// <summary>
-    /// Invalid file-name characters become '_'. A blank result becomes "item", and the Id in N
-    /// format (32 hex digits) is appended so projects with the same name get different folders.
-    /// Example: a name containing ':' gets '_' in its place, followed by "_" and the Id.
-    /// </summary>
-    private static string GetSafeDirectoryName(Project project)
-    {
-        var invalidChars = Path.GetInvalidFileNameChars();
-        var safeName = new string((project.Name ?? string.Empty)
-            .Select(ch => invalidChars.Contains(ch) ? '_' : ch)
-            .ToArray()).Trim();
-        if (string.IsNullOrWhiteSpace(safeName))
-        {
-            safeName = "item";
-        }
-
-        return $"{safeName}_{project.Id:N}";
     }
 
     /// <summary>
