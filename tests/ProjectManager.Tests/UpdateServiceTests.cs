@@ -55,11 +55,13 @@ public class UpdateServiceTests
     [Fact]
     public async Task MismatchedChecksumIsRejectedAndTheFileRemoved()
     {
+        var verified = Service("99.2", Convert.ToHexString(SHA256.HashData(Installer)));
+        var installerPath = await verified.DownloadInstallerAsync((await verified.CheckAsync())!);
         var service = Service("99.2", new string('0', 64));
         var update = await service.CheckAsync();
 
         await Assert.ThrowsAsync<InvalidDataException>(() => service.DownloadInstallerAsync(update!));
-        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "RALVALOR-ProjectManager", "Updates", "RALVALOR-Project-Manager-Setup-99.2.exe")));
+        Assert.False(File.Exists(installerPath));
         await Assert.ThrowsAsync<InvalidDataException>(() => Service("99.2", "not-a-checksum").CheckAsync());
     }
 
