@@ -17,6 +17,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContext = new MainViewModel();
+        SaveFirstStartData();
         SelectFavoriteTab();
         _autoSaveTimer.Tick += AutoSaveTimer_OnTick;
         ViewModel.DirtyProjectsChanged += (_, _) => RefreshDirtyProjectAutoSaveTimerInterval();
@@ -96,6 +97,28 @@ public partial class MainWindow : Window
             {
                 MessageBox.Show(this, exception.Message, "Failed to check for updates", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+    }
+
+    /// <summary>
+    /// Writes the first-start data set as a whole, so that it is there at the next start. A failure
+    /// is logged and shown, and the program still starts.
+    /// </summary>
+    private void SaveFirstStartData()
+    {
+        if (XmlDataStore.HasPersistedData(ViewModel.Parameters.SavePath))
+        {
+            return;
+        }
+
+        try
+        {
+            ViewModel.SaveData();
+        }
+        catch (Exception exception)
+        {
+            ErrorLogService.Log(exception, "Failed to save data");
+            MessageBox.Show(exception.Message, "Failed to save data", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

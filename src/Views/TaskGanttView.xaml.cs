@@ -492,7 +492,7 @@ namespace ProjectManager.Views
                 return;
             }
 
-            TaskScheduleCalculator.ApplyProjectCalculatedEndDate(selectedProject, logCircularReferences: false, updateTaskAnticipatedDates: true);
+            TaskScheduleCalculator.ApplyProjectCalculatedEndDate(selectedProject, logCircularReferences: true, updateTaskAnticipatedDates: true);
             ViewModel.MarkProjectDirty(selectedProject);
             ViewModel.RefreshProjectTree();
             ViewModel.RefreshTaskTree();
