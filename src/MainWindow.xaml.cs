@@ -169,6 +169,10 @@ public partial class MainWindow : Window
         {
             ToDoListView.RefreshToDoList();
         }
+        else if (ReferenceEquals(e.OriginalSource, MainTabControl) && MainTabControl.SelectedItem == ProgrammesTab)
+        {
+            ProgrammesView.RefreshProgrammeChart();
+        }
     }
 
     private void SaveProject_OnClick(object sender, RoutedEventArgs e)

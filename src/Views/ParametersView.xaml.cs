@@ -434,7 +434,7 @@ public partial class ParametersView : UserControl
     // changed while it was open.
     if (dialog.ShowDialog(Window.GetWindow(this)) == true && ViewModel != null)
     {
-      ViewModel.Parameters.SavePath = dialog.FolderName;
+      SavePathTextBox.Text = dialog.FolderName;
     }
   }
 

@@ -267,7 +267,7 @@ public partial class ProgrammeManagementView : UserControl, System.ComponentMode
 
     /// <summary>
     /// CollectionChanged covers adds, removals and resets only. An edit to a project's own
-    /// properties does not redraw the chart from here.
+    /// properties does not redraw the chart from here; MainWindow redraws it when the tab is selected.
     /// </summary>
     private void Projects_OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
