@@ -165,11 +165,16 @@ public partial class MainWindow : Window
     private void MainTabControl_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Selection changes of lists inside the tabs bubble up here too.
-        if (ReferenceEquals(e.OriginalSource, MainTabControl) && MainTabControl.SelectedItem == ToDoTab)
+        if (!ReferenceEquals(e.OriginalSource, MainTabControl))
+        {
+            return;
+        }
+
+        if (MainTabControl.SelectedItem == ToDoTab)
         {
             ToDoListView.RefreshToDoList();
         }
-        else if (ReferenceEquals(e.OriginalSource, MainTabControl) && MainTabControl.SelectedItem == ProgrammesTab)
+        else if (MainTabControl.SelectedItem == ProgrammesTab)
         {
             ProgrammesView.RefreshProgrammeChart();
         }
