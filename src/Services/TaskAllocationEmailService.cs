@@ -18,7 +18,7 @@ public static class TaskAllocationEmailService
     {
         // No email is sent unless the feature is on, the SMTP settings are valid, the task has an
         // assignee with an email address, that contact is a team member who has allocation emails
-        // enabled, and the address is not blank.
+        // enabled, and the address parses as a mailbox.
         if (!parameters.SendTaskAllocationEmails ||
             !TryCreateSettings(parameters, out SmtpSettings settings) ||
             task.AssignedTo is not { } assignee ||
@@ -26,7 +26,7 @@ public static class TaskAllocationEmailService
             !task.Project.TeamMembers.Any(member =>
                 member.Contact?.Id == assignee.Id &&
                 member.SendTaskAllocationEmails) ||
-            string.IsNullOrWhiteSpace(recipient))
+            !MailboxAddress.TryParse(recipient, out _))
         {
             return;
         }

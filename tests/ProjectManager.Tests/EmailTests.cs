@@ -101,6 +101,10 @@ public sealed class EmailTests : IAsyncLifetime
 
         TaskAllocationEmailService.QueueNotification(Settings(), task, TaskEmailNotificationKind.Allocated);
         member.SendTaskAllocationEmails = true;
+        // A malformed address skips the email instead of failing the task operation.
+        contact.Email = "not an address";
+        TaskAllocationEmailService.QueueNotification(Settings(), task, TaskEmailNotificationKind.Allocated);
+        contact.Email = "carla@example.com";
         TaskAllocationEmailService.QueueNotification(Settings(), task, TaskEmailNotificationKind.Allocated);
 
         // The send runs in the background: poll the saved audit file for a bounded time. A read
