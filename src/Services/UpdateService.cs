@@ -89,6 +89,8 @@ public sealed class UpdateService
         {
             await using var installerStream = File.OpenRead(installerPath);
             var hash = await SHA256.HashDataAsync(installerStream, cancellationToken);
+            // Closed before a mismatch deletes the file, which an open stream would block.
+            await installerStream.DisposeAsync();
             var actualChecksum = Convert.ToHexString(hash);
             if (!string.Equals(actualChecksum, update.Sha256, StringComparison.OrdinalIgnoreCase))
             {
