@@ -29,6 +29,12 @@ public static class GanttNumbering
         // new top-level number after the roots.
         foreach (var disconnected in OrderTasks(project.Tasks.Where(task => !assignedTasks.Contains(task))))
         {
+            // Members of a cycle numbered earlier in this loop take no number of their own.
+            if (assignedTasks.Contains(disconnected))
+            {
+                continue;
+            }
+
             changed |= AssignNumbers(disconnected, (++rootIndex).ToString(System.Globalization.CultureInfo.InvariantCulture), childrenByParent, assignedTasks);
         }
 
