@@ -717,7 +717,10 @@ namespace ProjectManager.Views
         private void RebuildChart()
         {
             DateHeaders.Clear();
+            // Removing the selected row must not clear the view model's selection.
+            _suppressSelectionSync = true;
             Rows.Clear();
+            _suppressSelectionSync = false;
             OnPropertyChanged(nameof(HasRows));
 
             if (DataContext is not MainViewModel)
