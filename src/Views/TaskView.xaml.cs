@@ -717,7 +717,7 @@ public partial class TaskView
 
         // The dialog edits this task in place, so these snapshots are the only way to undo a move
         // the user then declines. Only project, parent and predecessors are put back when that
-        // happens.
+        // happens; the dialog's other edits are kept and saved.
         var originalProject = task.Project;
         var originalCompletionState = task.IsCompleted;
         var originalParent = task.ParentTask;
@@ -739,7 +739,7 @@ public partial class TaskView
                     task.ParentTask = originalParent;
                     task.Predecessors.Clear();
                     task.Predecessors.AddRange(originalPredecessors);
-                    return false;
+                    movedTasks = [];
                 }
 
                 // All moved tasks leave the old project before any join the new one. The Contains
@@ -753,8 +753,8 @@ public partial class TaskView
                 {
                     movedTask.Project = targetProject;
                     ClearInvalidBudgetReferences(movedTask, targetProject);
-                    // Predecessors outside the target project are dropped.
-                    movedTask.Predecessors.RemoveAll(predecessor => predecessor.Project != targetProject);
+                    // Predecessors outside the target project are dropped, unless they move too.
+                    movedTask.Predecessors.RemoveAll(predecessor => predecessor.Project != targetProject && !movedTasks.Contains(predecessor));
                     if (!targetProject.Tasks.Contains(movedTask))
                     {
                         targetProject.Tasks.Add(movedTask);

@@ -417,9 +417,9 @@ public partial class ToDoView : UserControl, INotifyPropertyChanged
         {
             taskToMove.Project = targetProject;
             ClearInvalidBudgetReferences(taskToMove, targetProject);
-            // Only predecessors in the target project are kept, so links back to tasks left in the
-            // original project are dropped.
-            taskToMove.Predecessors.RemoveAll(predecessor => !ReferenceEquals(predecessor.Project, targetProject));
+            // Only predecessors in the target project or moving with the subtree are kept, so links
+            // back to tasks left in the original project are dropped.
+            taskToMove.Predecessors.RemoveAll(predecessor => !ReferenceEquals(predecessor.Project, targetProject) && !tasksToMove.Contains(predecessor));
 
             // Guards against adding the same task twice.
             if (!targetProject.Tasks.Contains(taskToMove))
