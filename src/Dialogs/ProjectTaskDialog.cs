@@ -320,8 +320,10 @@ public sealed class ProjectTaskDialog : Window
             return;
         }
 
-        // The description accepts returns, so Enter there adds a line instead of saving.
-        if (_description.IsKeyboardFocusWithin)
+        // The description accepts returns, so Enter there adds a line instead of saving. A date
+        // picker or an open dropdown takes Enter to commit its typed date or highlighted item.
+        if (_description.IsKeyboardFocusWithin || _startDate.IsKeyboardFocusWithin || _finishDate.IsKeyboardFocusWithin ||
+            e.OriginalSource is ComboBox { IsDropDownOpen: true } or ComboBoxItem)
             return;
 
         TrySaveTask();
